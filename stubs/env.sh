@@ -6,6 +6,8 @@ export SECURITY_STATE=${SECURITY_STATE:-/tmp/security}
 export SOFTHSM2_CONF=$SECURITY_STATE/token/softhsm2.conf
 export SIGNITURE_eToken_64bit=/usr/lib/softhsm/libsofthsm2.so
 [ -f "$SOFTHSM2_CONF" ] || bash "$stubs_dir/token/make-token.sh" "$SECURITY_STATE/token"
+# The certificate store: test CA and user certificates with their keys.
+bash "$stubs_dir/certs/install-certs.sh" "$SECURITY_STATE/certs"
 # Backslash paths in the code (StartupPath + @"\" + name) work under Mono with this.
 export MONO_IOMAP=all
 # A display for WinForms.

@@ -42,6 +42,12 @@ namespace Security.Tests
             }
         }
 
+        /// <summary>Serial of a store certificate that stubs/certs/install-certs.sh installed: valid, expired, other.</summary>
+        public static string CertSerial(string name)
+        {
+            return File.ReadAllText(Path.Combine(Environment.GetEnvironmentVariable("SECURITY_STATE"), "certs", name + ".serial")).Trim();
+        }
+
         /// <summary>A fresh SoftHSM2 token in the folder that SOFTHSM2_CONF names.</summary>
         public static void FreshToken()
         {

@@ -33,9 +33,9 @@ namespace MelvaVex.Core.Certificate
             string _base64CSR = "";
             try
             {
-                // The CSR text comes back through the ref argument and is copied to the out
+                // The CSR text comes back through the out argument and is copied to the out
                 // parameter only when the call returns normally.
-                iRes = Pkcs11Admin.Instance.fPkcsGenCSR(pin, typeToken, keyLengh, serial, ref _base64CSR, uid, CN, Org, locality, st, country);
+                iRes = Pkcs11Admin.Instance.fPkcsGenCSR(pin, typeToken, keyLengh, serial, out _base64CSR, uid, CN, Org, locality, st, country);
                 base64CSR = _base64CSR;
 
             }
@@ -72,8 +72,8 @@ namespace MelvaVex.Core.Certificate
             try
             {
                 // The argument order differs from GenCSR: uid comes first, and serialCert is
-                // passed after the CSR reference.
-                iRes = Pkcs11Admin.Instance.fPkcsGenCSRReNew(uid, pin, typeToken, keyLengh, serial, ref _base64CSR, serialCert, CN, Org, locality, st, country);
+                // passed after the CSR output.
+                iRes = Pkcs11Admin.Instance.fPkcsGenCSRReNew(uid, pin, typeToken, keyLengh, serial, out _base64CSR, serialCert, CN, Org, locality, st, country);
                 base64CSR = _base64CSR;
 
             }

@@ -18,9 +18,8 @@ namespace MelvaVex.Core.Certificate
         /// <returns></returns>
         public String GetSoHuu(string base64Cert)
         {
-            X509Certificate2 cert = new X509Certificate2();
             // Convert.FromBase64String throws ArgumentNullException when base64Cert is null.
-            cert.Import(Convert.FromBase64String(base64Cert));
+            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(base64Cert));
             return Pkcs11Admin.Instance.fX509GetSoHuu(cert);
         }
 
@@ -31,8 +30,7 @@ namespace MelvaVex.Core.Certificate
         /// <returns></returns>
         public string GetUID(string base64Cert)
         {
-            X509Certificate2 cert = new X509Certificate2();
-            cert.Import(Convert.FromBase64String(base64Cert));
+            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(base64Cert));
             return Pkcs11Admin.Instance.fX509GetUID(cert);
         }
 
@@ -54,10 +52,9 @@ namespace MelvaVex.Core.Certificate
         /// <returns></returns>
         public string GetSubjectDN(string base64Cert)
         {
-            X509Certificate2 cert = new X509Certificate2();
             // Subject is the full distinguished name as formatted by .NET, not only the common
             // name.
-            cert.Import(Convert.FromBase64String(base64Cert));
+            X509Certificate2 cert = new X509Certificate2(Convert.FromBase64String(base64Cert));
             return cert.Subject;
         }
 

@@ -22,7 +22,7 @@ namespace MelvaVex.Core.Certificate
                 // iResult is an out parameter, so it must be assigned on every normal return path.
                 iResult = 0;
 
-                iResult = Pkcs11Admin.Instance.fPkcsSerialToken(ref serial);
+                iResult = Pkcs11Admin.Instance.fPkcsSerialToken(out serial);
             }
             catch (Exception ex)
             {
