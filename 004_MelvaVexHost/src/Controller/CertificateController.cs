@@ -119,7 +119,7 @@ namespace MelvaVex.Host.Controller
                     result.Message = ResultMessage.E_1008_DEVICE_NOT_FOUND;
                     return result;
                 }
-                string[] arr = stringResult.Split(';');
+                string[] arr = stringResult.Split(',');
                 result.Base64CSR = arr[0].ToString();
                 result.CKID = arr[1].ToString();
                 result.Code = 100;
@@ -196,7 +196,7 @@ namespace MelvaVex.Host.Controller
                     result.Message = ResultMessage.E_1009_SERIAL_HET_HAN;
                     return result;
                 }
-                string[] arr = stringResult.Split(';');
+                string[] arr = stringResult.Split(',');
                 result.Base64CSR = arr[0].ToString();
                 result.CKID = arr[1].ToString();
                 result.Code = 100;
@@ -237,8 +237,8 @@ namespace MelvaVex.Host.Controller
                 if (number == 100)
                 {
                     result.CertSerialNumber = cert.SerialNumber;
-                    result.CertStart = ConvertData.ConvertStringToDDMMYY(cert.NotBefore.ToString("MM/dd/yyyy"));
-                    result.CertEnd = ConvertData.ConvertStringToDDMMYY(cert.NotAfter.ToString("MM/dd/yyyy"));
+                    result.CertStart = ConvertData.ConvertStringToDDMMYY(cert.NotBefore.ToString("yyyyMMddHHmmss"));
+                    result.CertEnd = ConvertData.ConvertStringToDDMMYY(cert.NotAfter.ToString("yyyyMMddHHmmss"));
                     result.SubjectDN = subject;
                     result.Message = ResultMessage.S_100_SUCCESS;
                 }

@@ -1,0 +1,31 @@
+using System.Security.Cryptography.X509Certificates;
+
+namespace MelvaVex.Host.Helpers
+{
+    public static class DigitalCertificate
+    {
+        /// <summary>
+        /// Các chứng thư trong kho CurrentUser\My có subject chứa mã số thuế mst (tất cả khi mst rỗng);
+        /// validOnly giữ lại những chứng thư hợp lệ.
+        /// </summary>
+        public static X509Certificate2Collection GetCertificatesFromStore(bool validOnly, string mst)
+        {
+            var result = new X509Certificate2Collection();
+            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+            store.Open(OpenFlags.ReadOnly);
+            try
+            {
+                foreach (X509Certificate2 cert in store.Certificates)
+                {
+                    if ((string.IsNullOrEmpty(mst) || cert.Subject.Contains(mst)) && (!validOnly || cert.Verify()))
+                        result.Add(cert);
+                }
+                return result;
+            }
+            finally
+            {
+                store.Close();
+            }
+        }
+    }
+}
