@@ -18,6 +18,7 @@ static class Program
             MessageBox.Show("Приложение уже запущено");
             return;
         }
+        AppErrorReporter.UpdateUrl = Environment.GetEnvironmentVariable("AUTOUPD_UPDATE_URL") ?? AppErrorReporter.UpdateUrl;
         Mutex mutex = new Mutex(false, "Global\\CYRIREXAutoUPdate");
         try
         {

@@ -38,6 +38,10 @@ public sealed partial class UpdateForm : Form
 
     private static bool _isClosing = true;
 
+    private bool MouseIsDown;
+    private Rectangle ScreenRectangle;
+    private Point FormPoint;
+
     public UpdateForm()
     {
         try
@@ -221,7 +225,7 @@ public sealed partial class UpdateForm : Form
                 _UnZipFileQueue.Enqueue(item);
                 VersionOnServer = new Version(item.number);
             }
-            this.UnZipLoadedFiles();
+            this.DownLoadAsync();
         }
         catch (Exception ex)
         {
@@ -548,6 +552,7 @@ public sealed partial class UpdateForm : Form
         StartPosition = FormStartPosition.CenterScreen;
         Text = "AutoUpdateForm";
         Load += new EventHandler(this.AutoUpdateForm_Load);
+        FormClosing += new FormClosingEventHandler(this.AutoUpdateForm_FormClosing);
         ((System.ComponentModel.ISupportInitialize)(this.iconsImage)).EndInit();
         this.ResumeLayout(false);
         this.PerformLayout();            
