@@ -12,5 +12,4 @@ namespace autoUpd
             return new Bitmap(56, 44);
         }
     }
-
 }
