@@ -1,4 +1,5 @@
 using System.Security.Cryptography.X509Certificates;
+using MelvaVex.Core.Certificate;
 
 namespace MelvaVex.Host.Helpers
 {
@@ -11,21 +12,12 @@ namespace MelvaVex.Host.Helpers
         public static X509Certificate2Collection GetCertificatesFromStore(bool validOnly, string mst)
         {
             var result = new X509Certificate2Collection();
-            var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
-            store.Open(OpenFlags.ReadOnly);
-            try
+            foreach (X509Certificate2 cert in DigitalCertificateInfo.GetListCert())
             {
-                foreach (X509Certificate2 cert in store.Certificates)
-                {
-                    if ((string.IsNullOrEmpty(mst) || cert.Subject.Contains(mst)) && (!validOnly || cert.Verify()))
-                        result.Add(cert);
-                }
-                return result;
+                if ((string.IsNullOrEmpty(mst) || cert.Subject.Contains(mst)) && (!validOnly || cert.Verify()))
+                    result.Add(cert);
             }
-            finally
-            {
-                store.Close();
-            }
+            return result;
         }
     }
 }
