@@ -114,7 +114,7 @@ namespace net.Pkcs11Admin
                 IObjectHandle publicKey, privateKey;
                 Session.GenerateKeyPair(Mechanism(CKM.CKM_RSA_PKCS_KEY_PAIR_GEN),
                     new List<IObjectAttribute> { Attr(CKA.CKA_TOKEN, true), Attr(CKA.CKA_PRIVATE, false), Attr(CKA.CKA_ID, ckaId), Attr(CKA.CKA_VERIFY, true),
-                        Pkcs11Library.Factories.ObjectAttributeFactory.Create(CKA.CKA_MODULUS_BITS, (ulong)keyLength), Attr(CKA.CKA_PUBLIC_EXPONENT, new byte[] { 1, 0, 1 }) },
+                        Attr(CKA.CKA_MODULUS_BITS, (ulong)keyLength), Attr(CKA.CKA_PUBLIC_EXPONENT, new byte[] { 1, 0, 1 }) },
                     new List<IObjectAttribute> { Attr(CKA.CKA_TOKEN, true), Attr(CKA.CKA_PRIVATE, true), Attr(CKA.CKA_ID, ckaId), Attr(CKA.CKA_SIGN, true), Attr(CKA.CKA_SENSITIVE, true) },
                     out publicKey, out privateKey);
                 return LANRERIACode.SUCCESS;
@@ -207,6 +207,7 @@ namespace net.Pkcs11Admin
             if (value is bool) return factory.Create(type, (bool)value);
             if (value is byte[]) return factory.Create(type, (byte[])value);
             if (value is string) return factory.Create(type, (string)value);
+            if (value is ulong) return factory.Create(type, (ulong)value);
             if (value is CKO) return factory.Create(type, (CKO)value);
             return factory.Create(type, (CKC)value);
         }

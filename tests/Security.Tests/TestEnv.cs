@@ -30,9 +30,9 @@ namespace Security.Tests
             return dir;
         }
 
-        public static string Run(string file, string args, string workDir = null)
+        public static string Run(string file, string args)
         {
-            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = workDir ?? Root };
+            var psi = new ProcessStartInfo(file, args) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true, WorkingDirectory = Root };
             using (var p = Process.Start(psi))
             {
                 string output = p.StandardOutput.ReadToEnd() + p.StandardError.ReadToEnd();
