@@ -120,6 +120,7 @@ public sealed partial class UpdateForm : Form
                 Log.Error(ex);
                 AppErrorReporter.ShowError(ex);
                 Application.Exit();
+                return;
             }
 
             using (TextReader reader = new StringReader(s))
@@ -391,8 +392,7 @@ public sealed partial class UpdateForm : Form
                 return;
             }
             this.MouseIsDown = true;
-            Size ClientSize = SystemInformation.WorkingArea.Size - System.Drawing.Size.Subtract(FormToMove.Size, FormToMove.ClientSize);
-            var q =new Rectangle(System.Drawing.Point.Subtract(System.Windows.Forms.Cursor.Position, new Size(MousePointer.Location)), ClientSize);
+            var q =new Rectangle(System.Drawing.Point.Subtract(System.Windows.Forms.Cursor.Position, new Size(MousePointer.Location)), FormToMove.Size);
             this.ScreenRectangle = new Rectangle(SystemInformation.WorkingArea.Location, System.Drawing.Size.Subtract(SystemInformation.WorkingArea.Size, new Size(Math.Abs(q.Width), Math.Abs(q.Height))));
             this.FormPoint = FormToMove.Location.Subtract(System.Windows.Forms.Cursor.Position);
         };
@@ -411,9 +411,8 @@ public sealed partial class UpdateForm : Form
                 return;
             }
             var t = Control.MousePosition;
-            t.Offset(0, 0);
-            Point Difference = System.Drawing.Point.Subtract(System.Windows.Forms.Cursor.Position, new Size(MousePointer.Location));
-            FormToMove.Location = Rectangle.Intersect(this.ScreenRectangle, new System.Drawing.Rectangle(System.Drawing.Point.Add(Difference, new Size(t)), FormToMove.Size)).Location;
+            t.Offset(this.FormPoint);
+            FormToMove.Location = new Point(Math.Max(this.ScreenRectangle.Left, Math.Min(t.X, this.ScreenRectangle.Right)), Math.Max(this.ScreenRectangle.Top, Math.Min(t.Y, this.ScreenRectangle.Bottom)));
         };
         CurrentControl0.KeyDown += delegate(object CurrentControl, KeyEventArgs KeyPress)
         {
@@ -425,6 +424,8 @@ public sealed partial class UpdateForm : Form
 
     private void AutoUpdateForm_FormClosing(object sender, EventArgs e)
     {
+        if (!_isClosing)
+            return;
         _isClosing = false;
         if (_worker.IsBusy)
         {

@@ -1,7 +1,9 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Threading;
@@ -194,6 +196,46 @@ namespace Security.Tests
             ui.Start();
             Assert.True(ui.Join(20000));
             Assert.Equal(new[] { "Cấu hình Mẫu ký", "Cấu hình dịch vụ TSA" }, tabs);
+        }
+    }
+
+    /// <summary>Runs MelvaVex.Host.exe as a user starts it (under Mono and Xvfb) and calls it over the network.</summary>
+    public class HostProgramTests
+    {
+        private static string Version(HttpClient client)
+        {
+            try { return client.GetStringAsync("api/Info/Version").Result; }
+            catch (AggregateException) { return null; }
+        }
+
+        [Fact]
+        public void APageThatGoesAwayDoesNotEndTheHost()
+        {
+            string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory.Replace(Path.Combine("tests", "Security.Tests"), "004_MelvaVexHost"), "MelvaVex.Host.exe");
+            using (Process host = Process.Start(new ProcessStartInfo("mono", exe) { UseShellExecute = false }))
+            using (var client = new HttpClient { BaseAddress = new Uri(Program.BaseAddress) })
+            {
+                try
+                {
+                    for (int i = 0; i < 200 && Version(client) == null; i++)
+                        Thread.Sleep(100);
+                    using (var page = new TcpClient("localhost", new Uri(Program.BaseAddress).Port))
+                    {
+                        byte[] request = Encoding.ASCII.GetBytes("POST /api/Sign/SignPdf HTTP/1.1\r\nHost: localhost\r\nContent-Type: application/json\r\nContent-Length: 100000\r\n\r\n{\"FileData\":\"");
+                        page.GetStream().Write(request, 0, request.Length);
+                        Thread.Sleep(1000);
+                        page.LingerState = new LingerOption(true, 0);
+                    }
+                    Thread.Sleep(2000);
+                    Assert.Equal("\"V1.0\"", Version(client));
+                    Assert.False(host.HasExited);
+                }
+                finally
+                {
+                    if (!host.HasExited)
+                        host.Kill();
+                }
+            }
         }
     }
 
