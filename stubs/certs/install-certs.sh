@@ -9,7 +9,7 @@ set -e
 dir=${1:-/tmp/security/certs}
 [ -f "$dir/installed" ] && exit 0
 store=$HOME/.config/.mono
-rm -rf "$store/certs/My" "$store/certs/MY" "$store/certs/Trust" "$store/keypairs"
+rm -rf "$store/certs/My" "$store/certs/MY" "$store/certs/Trust" "$store/new-certs" "$store/keypairs"
 rm -rf "$dir"; mkdir -p "$dir/db"; cd "$dir"
 touch db/index.txt
 cat > ca.cnf <<'CNF'
@@ -57,7 +57,6 @@ issue() { # name mst start end
   certmgr -add -c My "$1.cer" > /dev/null
   certmgr -importKey -c -p 1234 My "$1.pfx" > /dev/null
 }
-now=$(date -u +%Y%m%d%H%M%SZ)
 issue valid 0101234567 "$(date -u -d '-1 day' +%Y%m%d%H%M%SZ)" "$(date -u -d '+2 years' +%Y%m%d%H%M%SZ)"
 issue expired 0101234567 20200101000000Z 20210101000000Z
 issue other 0309999999 "$(date -u -d '-1 day' +%Y%m%d%H%M%SZ)" "$(date -u -d '+2 years' +%Y%m%d%H%M%SZ)"
