@@ -44,10 +44,15 @@ keyUsage = keyCertSign, cRLSign
 subjectKeyIdentifier = hash
 CNF
 openssl req -x509 -newkey rsa:2048 -nodes -keyout ca.key -out ca.crt -days 3650 -subj "/C=VN/O=Test CA/CN=Test CA" -config ca.cnf -extensions v3_ca 2> /dev/null
+full() { # Mono pads a key's private parts to full length and then drops keys where that padding is not DER
+  openssl rsa -in "$1" -noout -text 2> /dev/null | awk '/^[a-z0-9]+:$/ { n = $1 } /^ / { gsub(/[ :]/, ""); h[n] = h[n] $0 }
+    END { for (n in h) { sub(/^00/, "", h[n]); if (n != "modulus:" && length(h[n]) != (n == "privateExponent:" ? 512 : 256)) exit 1 } }'
+}
 issue() { # name mst start end
   printf '4%s1\n' "$(openssl rand -hex 7 | tr a-f A-F)" > db/serial
   tr -d '\n' < db/serial > "$1.serial"
-  openssl req -new -newkey rsa:2048 -nodes -keyout "$1.key" -out "$1.csr" -config ca.cnf \
+  until openssl genrsa -out "$1.key" 2048 2> /dev/null && full "$1.key"; do :; done
+  openssl req -new -key "$1.key" -out "$1.csr" -config ca.cnf \
     -subj "/C=VN/ST=Ha Noi/L=Ha Noi/O=Cong ty $1/CN=Nguyen Van $1/serialNumber=CMND:$2/UID=MST:$2" 2> /dev/null
   openssl ca -batch -config ca.cnf -cert ca.crt -keyfile ca.key -in "$1.csr" -out "$1.crt" -notext \
     -startdate "$3" -enddate "$4" -extensions user 2> /dev/null
