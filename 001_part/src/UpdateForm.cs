@@ -106,7 +106,7 @@ public sealed partial class UpdateForm : Form
         try
         {
             XmlSerializer serializer = new XmlSerializer(typeof(UpdateApp));
-            WebClient client = new WebClient();
+            using WebClient client = new WebClient();
             UpdateApp app = null;
             string s = string.Empty;
             try
@@ -220,6 +220,7 @@ public sealed partial class UpdateForm : Form
     {
         try
         {
+            ((WebClient)sender).Dispose();
             if ((e.Error == null) && (e.UserState != null))
             {
                 VersionApp item = (VersionApp)e.UserState;
@@ -244,7 +245,7 @@ public sealed partial class UpdateForm : Form
         {
             double num = double.Parse(e.BytesReceived.ToString());
             double num2 = double.Parse(e.TotalBytesToReceive.ToString());
-            this.progressBar.Maximum = (int)e.TotalBytesToReceive;
+            this.progressBar.Maximum = (int)Math.Max(e.TotalBytesToReceive, e.BytesReceived);
             if (num == 0.0)
             {
                 this.progressBar.Value = this.progressBar.Maximum;
@@ -275,9 +276,11 @@ public sealed partial class UpdateForm : Form
         if (new_VerNumber != VersionOnServer)
         {
            XmlSerializer serializer = new XmlSerializer(typeof(UpdateAppLocal));
-           StreamWriter writer = new StreamWriter(newPath + @"\" + AppErrorReporter.UpdateInfoFileName);
-           serializer.Serialize(writer, _localVersion);
-           writer.Close();
+           using (StreamWriter writer = new StreamWriter(newPath + @"\" + AppErrorReporter.UpdateInfoFileName))
+           {
+               serializer.Serialize(writer, _localVersion);
+               writer.Close();
+           }
         }
 
         UpdateApplication();
@@ -325,6 +328,11 @@ public sealed partial class UpdateForm : Form
                                 }
                             }
                         }
+                        else
+                        {
+                            // Not extracted: the version stays unrecorded, so the next run tries it again.
+                            continue;
+                        }
                     }
                     if (_localVersion != null)
                     {
@@ -354,6 +362,15 @@ public sealed partial class UpdateForm : Form
         {
             using (ZipFile file = ZipFile.Read(zipToUnpack))
             {
+                // Every entry must land inside the program folder.
+                string folder = Path.GetFullPath(unpackDirectory + Path.DirectorySeparatorChar);
+                foreach (ZipEntry entry in file)
+                {
+                    if (!Path.GetFullPath(Path.Combine(folder, entry.FileName.Replace('\\', '/'))).StartsWith(folder))
+                    {
+                        throw new IOException("Zip entry outside the program folder: " + entry.FileName);
+                    }
+                }
                 file.ExtractAll(unpackDirectory, ExtractExistingFileAction.OverwriteSilently);
                 return true;
             }

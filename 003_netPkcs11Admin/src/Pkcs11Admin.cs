@@ -1446,10 +1446,10 @@ namespace net.Pkcs11Admin
                 {
                     string[] subj = subject.Split('=');
                     subj[0] = Regex.Replace(subj[0], @"^\s+", "");
-                    // The attribute is found only when Subject writes its name as the literal
-                    // "OID.1.2.840.113549.1.9.1". The same splitting limits as fX509GetSoHuu
-                    // apply.
-                    if (subj[0] == "OID.1.2.840.113549.1.9.1")
+                    // The user ID attribute (0.9.2342.19200300.100.1.1): Windows writes its name
+                    // in Subject as "OID.0.9.2342.19200300.100.1.1", Mono as "UID". The same
+                    // splitting limits as fX509GetSoHuu apply.
+                    if (subj[0] == "OID.0.9.2342.19200300.100.1.1" || subj[0] == "UID")
                     {
                         UID = subj[1];
                         break;

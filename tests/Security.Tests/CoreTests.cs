@@ -175,7 +175,7 @@ namespace Security.Tests
             var info = new InfoCert();
             Assert.Contains("CN=Nguyen Van valid", info.GetSubjectDN(b64));
             Assert.Equal("CMND:0101234567", info.GetSoHuu(b64));
-            Assert.Equal("", info.GetUID(b64));
+            Assert.Equal("MST:0101234567", info.GetUID(b64));
         }
     }
 }

@@ -2,6 +2,8 @@ using System;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using System.Xml.Linq;
 using Xunit;
@@ -41,17 +43,32 @@ namespace Security.Tests
             return dir;
         }
 
-        private static void RunUntilLaunched(string dir)
+        private static void RunUntilLaunched(string dir, int port = Port)
         {
             var start = new ProcessStartInfo("mono", Path.Combine(dir, "autoUpd.exe")) { UseShellExecute = false, WorkingDirectory = Path.GetTempPath() };
-            start.EnvironmentVariables["AUTOUPD_UPDATE_URL"] = "http://127.0.0.1:" + Port + "/update.xml";
+            start.EnvironmentVariables["AUTOUPD_UPDATE_URL"] = "http://127.0.0.1:" + port + "/update.xml";
             using (Process updater = Process.Start(start))
             {
                 for (int i = 0; i < 600 && !File.Exists(Path.Combine(dir, "launched.txt")); i++)
                     Thread.Sleep(100);
+                // On its way out the updater asks "Прервать обновление ПО ?" in a window titled "Внимание!".
+                string windows = "";
+                for (int i = 0; i < 100 && !windows.Contains("\"Внимание!\""); i++, Thread.Sleep(100))
+                    windows = Windows();
                 updater.Kill();
+                Assert.Contains("\"Внимание!\"", windows);
+                Assert.DoesNotContain("\"Ошибка\"", windows);
             }
             Assert.True(File.Exists(Path.Combine(dir, "launched.txt")), "the launcher was not started");
+        }
+
+        /// <summary>The windows on the display with their titles, as xwininfo lists them.</summary>
+        private static string Windows()
+        {
+            var start = new ProcessStartInfo("xwininfo", "-root -children") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            start.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
+            using (Process xwininfo = Process.Start(start))
+                return xwininfo.StandardOutput.ReadToEnd();
         }
 
         private static string[] Recorded(string dir)
@@ -78,6 +95,42 @@ namespace Security.Tests
             Assert.False(File.Exists(Path.Combine(dir, "readme-1.0.0.1.txt")));
             Assert.True(File.Exists(Path.Combine(dir, "readme-1.0.0.2.txt")));
             Assert.Equal(new[] { "1.0.0.1", "1.0.0.2" }, Recorded(dir));
+        }
+
+        [Fact]
+        public void ZipsOfUnknownLengthAreInstalled()
+        {
+            // The same feed from a server that sends no Content-Length, so each download's total is unknown.
+            const int chunked = Port + 1;
+            var server = new HttpListener();
+            server.Prefixes.Add("http://127.0.0.1:" + chunked + "/");
+            server.Start();
+            new Thread(() =>
+            {
+                while (server.IsListening)
+                {
+                    try
+                    {
+                        HttpListenerContext context = server.GetContext();
+                        string path = Path.Combine(feed, context.Request.Url.AbsolutePath.TrimStart('/'));
+                        byte[] body = path.EndsWith(".xml") ? Encoding.UTF8.GetBytes(File.ReadAllText(path).Replace(":" + Port + "/", ":" + chunked + "/")) : File.ReadAllBytes(path);
+                        context.Response.SendChunked = true;
+                        context.Response.OutputStream.Write(body, 0, body.Length);
+                        context.Response.Close();
+                    }
+                    catch (Exception) { }
+                }
+            }) { IsBackground = true }.Start();
+            try
+            {
+                string dir = InstallUpdater(null);
+                RunUntilLaunched(dir, chunked);
+                Assert.Equal(new[] { "1.0.0.1", "1.0.0.2" }, Recorded(dir));
+            }
+            finally
+            {
+                server.Stop();
+            }
         }
     }
 
