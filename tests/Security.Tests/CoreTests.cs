@@ -103,6 +103,11 @@ namespace Security.Tests
         {
             string message = "";
             AssertOfficeSigned(new OfficeSign().SignOfficeBase64(SampleDocx(), DigitalCertificateInfo.GetCert(Valid), ref message));
+
+            // A file that cannot be signed leaves no copy of itself in the temp folder.
+            byte[] notOffice = Guid.NewGuid().ToByteArray();
+            Assert.ThrowsAny<Exception>(() => new OfficeSign().SignOfficeBase64(Convert.ToBase64String(notOffice), DigitalCertificateInfo.GetCert(Valid), ref message));
+            Assert.DoesNotContain(Directory.GetFiles(Path.GetTempPath()), file => new FileInfo(file).Length == notOffice.Length && File.ReadAllBytes(file).SequenceEqual(notOffice));
         }
 
         [Fact]
@@ -116,27 +121,60 @@ namespace Security.Tests
             Assert.Contains("Id=\"seller\"", Encoding.UTF8.GetString(signedSeller));
             Assert.Contains("Id=\"buyer\"", Encoding.UTF8.GetString(Convert.FromBase64String(new XmlSign(Valid).SignXml(data, 2, ref message, DateTime.Today, ref serial))));
 
-            // A date outside the certificate's validity, and a serial that matches nothing.
+            // A date outside the certificate's validity, a serial that matches nothing, and no serial at all.
             Assert.Null(new XmlSign(Valid).SignXml(data, 1, ref message, DateTime.Today.AddYears(-30), ref serial));
             Assert.Equal("Ngày ký không hợp lệ với ngày hiệu lực chứng thư số", message);
             Assert.Null(new XmlSign("0123").SignXml(data, 1, ref message, DateTime.Today, ref serial));
             Assert.StartsWith("Không tìm thấy chứng thư số", message);
             Assert.Null(new XmlSign("0123").SignXmlFile(data, "ThongTinChiTiet", ref message));
+            Assert.Null(new XmlSign().SignXml(data, 1, ref message, DateTime.Today, ref serial));
+
+            // A signature by a key that no trusted certificate carries does not verify.
+            var forged = new XmlDocument();
+            forged.LoadXml("<HDon><DLHDon/></HDon>");
+            var own = new SignedXml(forged) { SigningKey = RSA.Create() };
+            var whole = new Reference("");
+            whole.AddTransform(new XmlDsigEnvelopedSignatureTransform());
+            own.AddReference(whole);
+            own.KeyInfo.AddClause(new RSAKeyValue((RSA)own.SigningKey));
+            own.ComputeSignature();
+            forged.DocumentElement.AppendChild(own.GetXml());
+            Assert.False(XmlSign.VerifyXmlFile(Encoding.UTF8.GetBytes(forged.OuterXml)));
         }
 
         [Fact]
         public void XmlSignWithTagCarriesSigningTime()
         {
-            string message = "";
+            string message = "", now = DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss");
             string data = Convert.ToBase64String(Encoding.UTF8.GetBytes("<Hoso><NoiDung>1</NoiDung><CHUKYDONVI/></Hoso>"));
             var doc = new XmlDocument { PreserveWhitespace = true };
-            doc.LoadXml(Encoding.UTF8.GetString(Convert.FromBase64String(new XmlSign(Valid) { IncludeKeyInfo = true, IncludeSignatureCertificate = true }.SignXml(data, DateTime.Now.ToString("dd/MM/yyyy HH:mm:ss"), "", "CHUKYDONVI", ref message))));
+            byte[] signed = Convert.FromBase64String(new XmlSign(Valid).SignXml(data, now, "", "CHUKYDONVI", ref message));
+            doc.LoadXml(Encoding.UTF8.GetString(signed));
             XmlElement signature = (XmlElement)doc.SelectSingleNode("/Hoso/CHUKYDONVI/*[local-name()='Signature']");
             Assert.NotNull(signature);
             Assert.Single(doc.GetElementsByTagName("SigningTime"));
             var signedXml = new SignedXml(doc);
             signedXml.LoadXml(signature);
             Assert.True(signedXml.CheckSignature());
+            // The certificate goes with the signature by default, and the unprefixed signature verifies against it.
+            Assert.True(XmlSign.VerifyXmlFile(signed));
+
+            // A certificate in the store without its private key signs nothing.
+            var keyless = new X509Certificate2(Path.Combine(Environment.GetEnvironmentVariable("SECURITY_STATE"), "certs", "ca.crt"));
+            using (var store = new X509Store(StoreName.My, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(keyless);
+                try
+                {
+                    Assert.Null(new XmlSign(keyless.SerialNumber).SignXml(data, now, "", "CHUKYDONVI", ref message));
+                    Assert.Equal("Lỗi trong quá trình ký. Vui lòng thử lại", message);
+                }
+                finally
+                {
+                    store.Remove(keyless);
+                }
+            }
         }
 
         [Fact]
@@ -147,6 +185,8 @@ namespace Security.Tests
             string signed = Encoding.UTF8.GetString(Convert.FromBase64String(sign.SignXmlFile(Convert.ToBase64String(Encoding.UTF8.GetBytes(TaxXml)), "ThongTinChiTiet", ref message)));
             Assert.Contains("<CKyDTu", signed);
             Assert.True(XmlSign.VerifyXmlFile(Encoding.UTF8.GetBytes(signed)));
+            // Without an element of that id the declaration (HSoKhaiThue) is signed under an id of its own.
+            Assert.True(XmlSign.VerifyXmlFile(Convert.FromBase64String(sign.SignXmlFile(Convert.ToBase64String(Encoding.UTF8.GetBytes(TaxXml.Replace(" id=\"ThongTinChiTiet\"", ""))), "ThongTinChiTiet", ref message))));
 
             string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
             Directory.CreateDirectory(Path.Combine(folder, "sub"));

@@ -10,11 +10,11 @@ namespace MelvaVex.Core.Sign
         private static readonly ILog _logger = LogManager.GetLogger(typeof(OfficeSign).Name);
         public string SignOfficeBase64(string fileData, System.Security.Cryptography.X509Certificates.X509Certificate2 x509, ref string message)
         {
+            string streamPath = Path.GetTempPath();
+            string path = streamPath + Guid.NewGuid().ToString();
+            string outputFilePath = streamPath + Guid.NewGuid().ToString();
             try
             {
-                string streamPath = Path.GetTempPath();
-                string path = streamPath + Guid.NewGuid().ToString();
-                string outputFilePath = streamPath + Guid.NewGuid().ToString();
                 File.WriteAllBytes(path, Convert.FromBase64String(fileData));
                 OfficeSignature signature = new OfficeSignature();
                 signature.DigitalSignatureCertificate = x509;
@@ -27,6 +27,8 @@ namespace MelvaVex.Core.Sign
             catch (Exception ex)
             {
                 _logger.Error("Sign Office  Error 2: " + ex);
+                File.Delete(path);
+                File.Delete(outputFilePath);
                 throw;
             }
         }

@@ -17,7 +17,7 @@ namespace MelvaVex.Core.Sign
     {
         private readonly string subjectName;
         private X509Certificate2 cert;
-        private List<X509Certificate2> listCert;
+        private List<X509Certificate2> listCert = new List<X509Certificate2>();
         ///<summary> Gets or sets whether to sign <KeyInfo>. </summary>
         public bool IncludeKeyInfo
         {
@@ -47,7 +47,7 @@ namespace MelvaVex.Core.Sign
             this.RemoveWhitespaces = true;
         }
 
-        public XmlSign(string serialCert)
+        public XmlSign(string serialCert) : this()
         {
             var xstore = new X509Store(StoreLocation.CurrentUser);
             xstore.Open(OpenFlags.ReadOnly);
@@ -93,9 +93,9 @@ namespace MelvaVex.Core.Sign
                         message = "Ngày ký không hợp lệ với ngày hiệu lực chứng thư số";
                         continue;
                     }
+                    string path = Path.GetTempPath() + Guid.NewGuid().ToString();
                     try
                     {
-                        string path = Path.GetTempPath() + Guid.NewGuid().ToString();
                         AsymmetricAlgorithm key = certificateBase.PrivateKey;
                         XmlDocument doc = new XmlDocument();
                         doc.PreserveWhitespace = true;
@@ -148,6 +148,7 @@ namespace MelvaVex.Core.Sign
                     {
                         message = "Lỗi trong quá trình ký. Vui lòng thử lại";
                         _logger.Error("Sign  XML error: " + ex);
+                        File.Delete(path);
                     }
                 }
                 return null;
@@ -163,11 +164,11 @@ namespace MelvaVex.Core.Sign
         {
             if (cert != null)
             {
+                string _input = Guid.NewGuid().ToString();
+
+                string _output = Guid.NewGuid().ToString();
                 try
                 {
-                    string _input = Guid.NewGuid().ToString();
-
-                    string _output = Guid.NewGuid().ToString();
                     File.WriteAllBytes(_input, Convert.FromBase64String(fileData));
                     XmlDocument doc = new XmlDocument();
                     doc.PreserveWhitespace = true;
@@ -186,6 +187,8 @@ namespace MelvaVex.Core.Sign
                 {
                     message = "Lỗi trong quá trình ký. Vui lòng thử lại";
                     _logger.Error("Sign XML CyberTax Error: " + ex);
+                    File.Delete(_input);
+                    File.Delete(_output);
                     throw;
                 }
             }
@@ -329,6 +332,8 @@ namespace MelvaVex.Core.Sign
                 XmlNode node = FindNodeById(Document, nodeid);
                 if (node == null)
                 {
+                    // The node signed instead gets the id "_NODE_TO_SIGN", which the reference then names.
+                    nodeid = "_NODE_TO_SIGN";
                     node = Document.SelectSingleNode("//*[@id]");
                     if (node != null && node.Name == "HSoKhaiThue")
                     {
@@ -419,9 +424,9 @@ namespace MelvaVex.Core.Sign
                 {
                     try
                     {
-                        DSACryptoServiceProvider Key = new DSACryptoServiceProvider();
-                        // Create a new RSA signing key 
-                        RSACryptoServiceProvider Key2 = new RSACryptoServiceProvider();
+                        DSACryptoServiceProvider Key = null;
+                        // The signing key is the certificate's own private key: without one, nothing is signed
+                        RSACryptoServiceProvider Key2 = null;
                         string algorithmOfKey = new Oid(t1.GetKeyAlgorithm()).FriendlyName;
                         if (t1.HasPrivateKey)
                         {
@@ -620,7 +625,7 @@ namespace MelvaVex.Core.Sign
                 // Create a new SignedXml object.
                 SignedXml signedXml = new SignedXml(xmlDocument);
                 // Find the "Signature" node and create a new XmlNodeList object.
-                XmlNodeList nodeList = xmlDocument.GetElementsByTagName("ds:Signature");
+                XmlNodeList nodeList = xmlDocument.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl);
                 if (nodeList.Count == 0)
                 {
                     return false;
@@ -628,8 +633,9 @@ namespace MelvaVex.Core.Sign
 
                 // Load the signature node.
                 signedXml.LoadXml((XmlElement)nodeList[0]);
-                // Check the signature and return the result.
-                if (signedXml.CheckSignature()) { return true; }
+                // Check the signature with the certificate that it carries, which must chain to a trusted root.
+                X509Certificate2 certificate = signedXml.KeyInfo.OfType<KeyInfoX509Data>().SelectMany(data => data.Certificates.OfType<X509Certificate2>()).FirstOrDefault();
+                if (certificate != null && certificate.Verify() && signedXml.CheckSignature(certificate, true)) { return true; }
                 return false;
             }
             catch (Exception)
