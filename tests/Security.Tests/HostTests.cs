@@ -138,6 +138,13 @@ namespace Security.Tests
             Assert.True(MelvaVex.Core.Sign.XmlSign.VerifyXmlFile(File.ReadAllBytes((string)link["FilePathSave"])));
             JToken data = Call("CyberTax/SignXml", new { FileType = 2, FileData = Convert.ToBase64String(Encoding.UTF8.GetBytes(CoreTests.TaxXml)), CertSerial = Valid });
             Assert.True(MelvaVex.Core.Sign.XmlSign.VerifyXmlFile(Convert.FromBase64String((string)data["FileData"])));
+            // With a serial that matches no certificate nothing is signed, and the answer says why.
+            foreach (object unknown in new object[] { new { FileType = 1, FilePath = Path.Combine(folder, "tk.xml"), CertSerial = "0123" }, new { FileType = 2, FileData = Convert.ToBase64String(Encoding.UTF8.GetBytes(CoreTests.TaxXml)), CertSerial = "0123" } })
+            {
+                JToken refused = Call("CyberTax/SignXml", unknown);
+                Assert.Equal(3, (int)refused["Status"]);
+                Assert.StartsWith("Không tìm thấy chứng thư số", (string)refused["ErrorDetail"]);
+            }
             JToken all = Call("CyberTax/SignXml", new { FileType = 3, FilePath = folder, FilePathSave = folder + "_out", CertSerial = Valid });
             Assert.Equal(2, (int)all["Status"]);
             Assert.Equal(2, Directory.GetFiles(folder + "_out").Length);

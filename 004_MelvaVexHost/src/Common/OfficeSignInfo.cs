@@ -107,11 +107,9 @@ namespace MelvaVex.Host.Common {
                 // dropped; calling GetFileName twice gives the same result as once.
                 string fileName = Path.GetFileName(Path.GetFileName(this.FilePath));
                 // With one argument Combine returns it unchanged, so the file goes to the
-                // process's current directory. The "hh" format is a 12-hour clock, so 09:30 and
-                // 21:30 on the same day both give a name like 202401010930_a.docx and the later
-                // save overwrites the earlier.
+                // process's current directory, under a name like 202401012130_a.docx.
                 string savePath = Path.Combine(
-                    DateTime.Now.ToString("yyyyMMddhhmm") + "_" + fileName);
+                    DateTime.Now.ToString("yyyyMMddHHmm") + "_" + fileName);
                 return this.Save(savePath);
             }
             return false;

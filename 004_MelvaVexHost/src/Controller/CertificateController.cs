@@ -252,6 +252,8 @@ namespace MelvaVex.Host.Controller
             }
             catch (Exception ex)
             {
+                result.Code = 101;
+                result.Message = ResultMessage.E_107_IMPORT_CERT;
                 _logger.Error(ResultMessage.E_107_IMPORT_CERT + ex.Message.ToString());
                 return result;
             }
@@ -288,8 +290,9 @@ namespace MelvaVex.Host.Controller
                 }
                 return li;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Error(ResultMessage.W_100_GETLIST_CERT_RA + ex.Message.ToString());
                 return li;
             }
         }
@@ -325,8 +328,9 @@ namespace MelvaVex.Host.Controller
                 }
                 return li;
             }
-            catch (Exception)
+            catch (Exception ex)
             {
+                _logger.Error(ResultMessage.W_100_GETLIST_CERT_RA + ex.Message.ToString());
                 return li;
             }
         }

@@ -17,6 +17,8 @@ namespace MelvaVex.Host.Controller
         [HttpPost]
         public PdfSignInfo SignPdf([FromBody] PdfSignInfo signinfo)
         {
+            // An empty or unreadable body binds no object: it is answered as a file without data.
+            signinfo = signinfo ?? new PdfSignInfo();
             try
             {
                 //lay file ve
@@ -79,6 +81,8 @@ namespace MelvaVex.Host.Controller
         [AcceptVerbs("GET", "POST")]
         public OfficeSignInfo SignOffice([FromBody] OfficeSignInfo signinfo)
         {
+            // An empty or unreadable body binds no object: it is answered as a file without data.
+            signinfo = signinfo ?? new OfficeSignInfo();
             try
             {
                 //lay file ve

@@ -99,10 +99,8 @@ namespace MelvaVex.Host.Common.Cyber {
         internal bool Save() {
             if (this.FileData != null) {
                 string fileName = Path.GetFileName(Path.GetFileName(this.FilePath));
-                // "hh" is a 12-hour clock, so morning and evening saves of the same file in the
-                // same minute get the same name and the later one overwrites the first.
                 string savePath = Path.Combine(
-                    DateTime.Now.ToString("yyyyMMddhhmm") + "_" + fileName);
+                    DateTime.Now.ToString("yyyyMMddHHmm") + "_" + fileName);
                 return this.Save(savePath);
             }
             return false;

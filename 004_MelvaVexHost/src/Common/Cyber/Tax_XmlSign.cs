@@ -72,9 +72,9 @@ namespace MelvaVex.Host.Common.Cyber
                 // Only the file name of FilePathSave is kept, and its directory part is dropped.
                 string filename = Path.GetFileName(Path.GetFileName(this.FilePathSave));
                 // The date folder name is relative, so it resolves against the process's current
-                // directory. The folder must already exist, because WriteAllBytes does not create
-                // directories.
+                // directory. The folder is made on the day's first save.
                 string path = Path.Combine(DateTime.Now.ToString("yyyyMMdd") + "/" + filename);
+                Directory.CreateDirectory(Path.GetDirectoryName(path));
                 return this.Save(path);
             }
             return false;

@@ -59,7 +59,8 @@ namespace MelvaVex.Host.Controller.Cyber
                     {
                         signinfo.Status = MelvaVex.Host.Common.FileStatus.New;
                         signinfo.FilePathSave = xmlSign.SignLinkXmlFile(signinfo?.FilePath, signinfo.FilePathSave, signinfo.NodeId, ref errorDetail);
-                        signinfo.Status = MelvaVex.Host.Common.FileStatus.Signed;
+                        signinfo.Status = signinfo.FilePathSave != null ? MelvaVex.Host.Common.FileStatus.Signed : MelvaVex.Host.Common.FileStatus.Error;
+                        signinfo.ErrorDetail = errorDetail;
                     }
                     else
                     {
@@ -73,7 +74,8 @@ namespace MelvaVex.Host.Controller.Cyber
                     {
                         signinfo.Status = MelvaVex.Host.Common.FileStatus.New;
                         signinfo.FileData = xmlSign.SignXmlFile(signinfo?.FileData, signinfo?.NodeId, ref errorDetail);
-                        signinfo.Status = MelvaVex.Host.Common.FileStatus.Signed;
+                        signinfo.Status = signinfo.FileData != null ? MelvaVex.Host.Common.FileStatus.Signed : MelvaVex.Host.Common.FileStatus.Error;
+                        signinfo.ErrorDetail = errorDetail;
                     }
                     else
                     {
@@ -116,7 +118,7 @@ namespace MelvaVex.Host.Controller.Cyber
             catch (Exception ex)
             {
                 signinfo.Status = MelvaVex.Host.Common.FileStatus.Error;
-                signinfo.ErrorDetail = "Exception khi ký dữ liệu";
+                signinfo.ErrorDetail = "Exception khi ký dữ liệu: " + ex.Message;
             }
 
             return signinfo;
@@ -150,6 +152,11 @@ namespace MelvaVex.Host.Controller.Cyber
                         signinfo.FileData = signOffice.SignOfficeBase64(signinfo.FileData, cert, ref errorDetail);
                         signinfo.Status = MelvaVex.Host.Common.FileStatus.Signed;
                     }
+                    else
+                    {
+                        signinfo.Status = MelvaVex.Host.Common.FileStatus.Error;
+                        signinfo.ErrorDetail = "FileData không được trống.";
+                    }
                 }
                 else if (signinfo?.FileType == 3)
                 {
@@ -163,7 +170,7 @@ namespace MelvaVex.Host.Controller.Cyber
             catch (Exception ex)
             {
                 signinfo.Status = MelvaVex.Host.Common.FileStatus.Error;
-                signinfo.ErrorDetail = "Exception khi ký dữ liệu";
+                signinfo.ErrorDetail = "Exception khi ký dữ liệu: " + ex.Message;
             }
 
             return signinfo;
