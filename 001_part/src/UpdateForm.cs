@@ -279,7 +279,6 @@ public sealed partial class UpdateForm : Form
            using (StreamWriter writer = new StreamWriter(newPath + @"\" + AppErrorReporter.UpdateInfoFileName))
            {
                serializer.Serialize(writer, _localVersion);
-               writer.Close();
            }
         }
 

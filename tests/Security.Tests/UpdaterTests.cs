@@ -65,10 +65,7 @@ namespace Security.Tests
         /// <summary>The windows on the display with their titles, as xwininfo lists them.</summary>
         private static string Windows()
         {
-            var start = new ProcessStartInfo("xwininfo", "-root -children") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
-            start.EnvironmentVariables["LC_ALL"] = "C.UTF-8";
-            using (Process xwininfo = Process.Start(start))
-                return xwininfo.StandardOutput.ReadToEnd();
+            return TestEnv.Run("env", "LC_ALL=C.UTF-8 xwininfo -root -children");
         }
 
         private static string[] Recorded(string dir)
